@@ -68,7 +68,7 @@ public class AppSettings
             {
                 // 누락된 접미사 키만 채우기 — 정상 파일은 그대로 유지
                 foreach (var kv in DefaultSuffixes)
-                    s.FileNameSuffixes.TryAdd(kv.Key, kv.Value);
+                    if (!s.FileNameSuffixes.ContainsKey(kv.Key)) s.FileNameSuffixes[kv.Key] = kv.Value;
                 return s.Validate();
             }
         }

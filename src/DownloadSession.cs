@@ -80,7 +80,7 @@ public class DownloadSession
             {
                 // 빈 줄을 제외한 실패 원인을 " | " 로 연결
                 var failLines = string.Join(" | ",
-                    row.FailDetail.Trim().Split('\n', StringSplitOptions.None)
+                    row.FailDetail.Trim().Split(new[] { '\n' }, StringSplitOptions.None)
                        .Where(l => !string.IsNullOrEmpty(l.Trim()))
                        .Select(l => l.Trim()));
                 sb.Append($"\n       원인: {failLines}");
@@ -155,7 +155,7 @@ public class DownloadSession
                     sb.AppendLine($"        미완료: {f.MissedSummary()}");
                     if (!string.IsNullOrEmpty(f.FailDetail))
                     {
-                        foreach (var line in f.FailDetail.Trim().Split('\n', StringSplitOptions.None))
+                        foreach (var line in f.FailDetail.Trim().Split(new[] { '\n' }, StringSplitOptions.None))
                         {
                             if (!string.IsNullOrEmpty(line.Trim()))
                                 sb.AppendLine($"        원인: {line.Trim()}");

@@ -212,7 +212,7 @@ namespace TaxAutoDown
                 {
                     foreach (var filePath in Directory.GetFiles(logsFolder, "*", SearchOption.AllDirectories))
                     {
-                        var relPath = Path.GetRelativePath(logsFolder, filePath);
+                        var relPath = filePath.Substring(logsFolder.Length).TrimStart('\\', '/');
                         try
                         {
                             var content = MaskNamesInContent(File.ReadAllText(filePath), nameList);

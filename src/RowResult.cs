@@ -29,7 +29,7 @@ public class RowResult
     // 실패 원인의 모든 줄이 "버튼 없음" 인 경우
     public bool IsAllButtonMissing =>
         !AllOk && !string.IsNullOrEmpty(FailDetail) &&
-        FailDetail.Trim().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        FailDetail.Trim().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
                   .All(l => l.Contains("버튼 없음"));
 
     // 완료되지 않은 서류 이름 목록

@@ -77,7 +77,7 @@ namespace TaxAutoDown
         public static string Encrypt(string plain)
         {
             using var aes = Aes.Create();
-            aes.Key = SHA256.HashData(_seed);
+            aes.Key = SHA256.Create().ComputeHash(_seed);
             aes.GenerateIV();
 
             using var encryptor = aes.CreateEncryptor();
@@ -99,7 +99,7 @@ namespace TaxAutoDown
             Array.Copy(fullBytes, 0, iv, 0, IV_SIZE);
 
             using var aes = Aes.Create();
-            aes.Key = SHA256.HashData(_seed);
+            aes.Key = SHA256.Create().ComputeHash(_seed);
             aes.IV = iv;
 
             using var decryptor = aes.CreateDecryptor();

@@ -48,7 +48,6 @@ namespace TaxAutoDown
             {
                 Location        = new System.Drawing.Point(140, 41),
                 Size            = new System.Drawing.Size(200, 23),
-                PlaceholderText = "AA:BB:CC:DD:EE:FF"
             };
 
             lblCustomer = new Label
@@ -61,7 +60,6 @@ namespace TaxAutoDown
             {
                 Location        = new System.Drawing.Point(140, 73),
                 Size            = new System.Drawing.Size(200, 23),
-                PlaceholderText = "홍길동 세무사무소"
             };
 
             lblExpiry = new Label

@@ -1,8 +1,6 @@
 using OpenQA.Selenium;
 using OpenQA.Selenium.Chrome;
 using OpenQA.Selenium.DevTools;
-using OpenQA.Selenium.DevTools.V136.Browser;
-using OpenQA.Selenium.DevTools.V136.Page;
 using OpenQA.Selenium.Interactions;
 using OpenQA.Selenium.Support.UI;
 using static System.Net.Mime.MediaTypeNames;

@@ -25,7 +25,7 @@ public class Form1 : Form
                  IHometaxBotService bot = null, ILogService logger = null)
     {
         InitializeComponent();
-        lblVersion.Text = $"v{LicenseService.AppVersion}";
+        lblVersion.Text = $"v{AppVersion.Version}";
         _settings = AppSettings.Load();
 
         // 로그 파일 정리 (앱 시작 시 1회)
@@ -46,7 +46,7 @@ public class Form1 : Form
         txtDateFrom.Text = DateTime.Today.AddDays(-7).ToString("yyyyMMdd");
         txtDateTo.Text   = DateTime.Today.ToString("yyyyMMdd");
 
-        Log($"[시작] TaxAutoDown v{LicenseService.AppVersion} — {_settings.ToLogString()}");
+        Log($"[시작] TaxAutoDown v{AppVersion.Version} — {_settings.ToLogString()}");
     }
 
     private void WireUpBotCallbacks()
@@ -74,7 +74,7 @@ public class Form1 : Form
     // ------------------------------------------------------------ Title
     private void SetTitle(string customerName, int trialLimit)
     {
-        Text = $"TaxAutoDown v{LicenseService.AppVersion}";
+        Text = $"TaxAutoDown v{AppVersion.Version}";
         if (trialLimit > 0)
             Text += $"  [체험판 · 최대 {trialLimit}건]";
     }
@@ -440,7 +440,7 @@ public class Form1 : Form
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Distinct();
 
-        bool success = await ErrorLogger.SendLogsToTelegramAsync(logsDir, LicenseService.AppVersion, customerNames);
+        bool success = await ErrorLogger.SendLogsToTelegramAsync(logsDir, AppVersion.Version, customerNames);
         if (success)
         {
             Log("로그 전송 완료.");
@@ -727,7 +727,7 @@ public class Form1 : Form
         lblVersion.Name       = "lblVersion";
         lblVersion.Size       = new Size(30, 15);
         lblVersion.TabIndex   = 1;
-        lblVersion.Text       = $"v{LicenseService.AppVersion}";
+        lblVersion.Text       = $"v{AppVersion.Version}";
 
         lblTitle.Font      = new Font("맑은 고딕", 13F, FontStyle.Bold);
         lblTitle.ForeColor = Color.White;
@@ -816,7 +816,6 @@ public class Form1 : Form
         txtDateFrom.Location      = new Point(202, 12);
         txtDateFrom.MaxLength     = 8;
         txtDateFrom.Name          = "txtDateFrom";
-        txtDateFrom.PlaceholderText = "YYYYMMDD";
         txtDateFrom.Size          = new Size(110, 27);
         txtDateFrom.TabIndex      = 0;
         txtDateFrom.Text          = "20250101";
@@ -833,7 +832,6 @@ public class Form1 : Form
         txtDateTo.Location        = new Point(338, 12);
         txtDateTo.MaxLength       = 8;
         txtDateTo.Name            = "txtDateTo";
-        txtDateTo.PlaceholderText = "YYYYMMDD";
         txtDateTo.Size            = new Size(110, 27);
         txtDateTo.TabIndex        = 1;
 

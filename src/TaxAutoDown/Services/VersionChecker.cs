@@ -12,7 +12,8 @@ public enum VersionStatus { Ok, Unauthorized, Blacklisted, ForceUpdate, NetworkU
 
 public static class VersionChecker
 {
-    private const string VersionJsonUrl =
+    // 환경 변수 TAXAUTODOWN_VERSION_URL 이 있으면 그 주소 사용
+    private static readonly string VersionJsonUrl = Environment.GetEnvironmentVariable("TAXAUTODOWN_VERSION_URL") ??
         "https://updates.example/version.json";
 
     private static readonly string CachePath = Path.Combine(
