@@ -23,7 +23,7 @@ internal static class Program
     internal static Form1? CreateMainForm(Action<string, MessageBoxIcon> notify)
     {
         // 1) 버전 확인 — 허가되지 않은 버전/차단된 PC/필수 업데이트/네트워크 불가는 실행 중단
-        var version = VersionChecker.CheckAsync().GetAwaiter().GetResult();
+        var version = Task.Run(VersionChecker.CheckAsync).GetAwaiter().GetResult();
         if (version.Status != VersionStatus.Ok)
         {
             notify(version.Message ?? "인터넷 연결을 확인해주세요.\n버전 정보를 확인할 수 없어 실행할 수 없습니다.",

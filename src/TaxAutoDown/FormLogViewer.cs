@@ -37,7 +37,7 @@ namespace TaxAutoDown
 
             // 파일명(날짜순) 기준 내림차순 정렬 통합
             var all = reportFiles.Concat(logFiles)
-                .OrderByDescending(x => x.name)
+                .OrderByDescending(x => x.name.Substring(x.name.IndexOf('_') + 1))
                 .ToList();
 
             if (all.Count == 0) { lstSessions.Items.Add("기록 없음"); return; }

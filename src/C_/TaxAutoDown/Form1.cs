@@ -409,6 +409,7 @@ public class Form1 : Form
     internal void NotifyErrorOccurred()
     {
         lnkErrorLog.LinkColor = Form1Design.ErrorRed;
+        lnkErrorLog.Visible   = true;
     }
 
     private async void btnSendLog_Click(object sender, EventArgs e)

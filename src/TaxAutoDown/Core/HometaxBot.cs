@@ -494,6 +494,7 @@ namespace TaxAutoDown
                         if (Session.IsCompleted(skipChk))
                         {
                             log?.Invoke($"  [이어하기] 접수번호 {skipChk} 이미 완료됨 — 건너뜁니다.");
+                            IncrementCustomerVisit(customerName, log); // 완료된 방문도 회차에 포함 (폴더 덮어쓰기 방지)
                             continue;
                         }
 

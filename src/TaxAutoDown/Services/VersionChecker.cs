@@ -13,7 +13,7 @@ public enum VersionStatus { Ok, Unauthorized, Blacklisted, ForceUpdate, NetworkU
 public static class VersionChecker
 {
     // 환경 변수 TAXAUTODOWN_VERSION_URL 이 있으면 그 주소 사용
-    private static readonly string VersionJsonUrl = Environment.GetEnvironmentVariable("TAXAUTODOWN_VERSION_URL") ??
+    private static string VersionJsonUrl => Environment.GetEnvironmentVariable("TAXAUTODOWN_VERSION_URL") ??
         "https://updates.example/version.json";
 
     private static readonly string CachePath = Path.Combine(

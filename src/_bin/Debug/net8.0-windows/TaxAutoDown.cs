@@ -657,10 +657,11 @@ namespace TaxAutoDown
 
                 // 기존 파일 삭제 후 이동 (덮어쓰기 확실하게)
                 if (File.Exists(finalPath)) File.Delete(finalPath);
+                string oldName = targetFile.Name;
                 targetFile.MoveTo(finalPath);
                 _renamedFiles.Add(finalPath);
 
-                if (log != null) log($"   [Rename]  파일명 변경: {targetFile.Name} → {newName}.pdf");
+                if (log != null) log($"   [Rename]  파일명 변경: {oldName} → {newName}.pdf");
                 return true;
             }
             catch (Exception ex)
