@@ -29,6 +29,9 @@ public class MainWindowTests : IDisposable
 
     private T Get<T>(string name) where T : Control => Dialogs.Find<T>(_form, name);
     private void Click(string button) => Get<Button>(button).PerformClick();
+    private static void ClickLink(LinkLabel link) =>
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
     private string LogsDir => Path.Combine(_dir, "logs");
 
     [Fact]
@@ -129,8 +132,7 @@ public class MainWindowTests : IDisposable
         Assert.True(link.Visible);
 
         string content = null!;
-        Dialogs.Answer(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }),
+        Dialogs.Answer(() => ClickLink(link),
             f => { content = f.Controls.OfType<TextBox>().Single().Text; f.Close(); });
         Assert.Contains("고객:홍길동 | 납부서 저장 실패", content);
     }
@@ -182,8 +184,7 @@ public class MainWindowTests : IDisposable
     public void Contact_copies_the_address_to_the_clipboard()
     {
         var link = Get<LinkLabel>("lnkContact");
-        Dialogs.Answer(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }),
+        Dialogs.Answer(() => ClickLink(link),
             Dialogs.Reply(DialogResult.OK));
         Assert.Equal("contact@support.example", Clipboard.GetText());
     }
