@@ -181,6 +181,39 @@ public class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void Session_expiry_keeps_the_checkpoint_for_resume_only_in_a_licensed_run()
+    {
+        bool KeepsCheckpoint(Form1 form, FakeBot bot, bool expire)
+        {
+            bot.OnProcess = () =>
+            {
+                bot.Checkpoint = true;                        // the bot saves resume.json after each row
+                bot.Session.CompletedReceiptNos.Add("117-2025-1-000001");
+                bot.Session.DateFrom = Dialogs.Find<TextBox>(form, "txtDateFrom").Text;
+                bot.Session.DateTo = Dialogs.Find<TextBox>(form, "txtDateTo").Text;
+                if (expire) bot.Invoke_SessionExpired!("세션 만료 — 홈택스 세션이 만료됐습니다.");
+            };
+            var click = () => Dialogs.Find<Button>(form, "btnDownloadDocs").PerformClick();
+            if (expire) Dialogs.Answer(click, Dialogs.Reply(DialogResult.OK));
+            else click();
+            Assert.True(Dialogs.PumpUntil(() => Dialogs.Find<Button>(form, "btnDownloadDocs").Enabled));
+            return bot.Checkpoint;
+        }
+
+        var licensedBot = new FakeBot();
+        using var licensed = new Form1("", 0, licensedBot);
+        licensed.Show();
+        Assert.True(KeepsCheckpoint(licensed, licensedBot, expire: true));
+        var texts = new List<string>();
+        Dialogs.Answer(() => Dialogs.Find<Button>(licensed, "btnResume").PerformClick(), Dialogs.Reply(DialogResult.No, texts));
+        Assert.StartsWith("이전 세션 기록을 불러왔습니다.", texts.Single());
+
+        Assert.False(KeepsCheckpoint(licensed, licensedBot, expire: false));
+        Assert.False(KeepsCheckpoint(_form, _bot, expire: true));
+        licensed.Close();
+    }
+
+    [Fact]
     public void Contact_copies_the_address_to_the_clipboard()
     {
         var link = Get<LinkLabel>("lnkContact");
@@ -240,6 +273,7 @@ internal sealed class FakeBot : IHometaxBotService
     public List<string> Calls { get; } = new();
     public ManualResetEventSlim Release { get; } = new(true);
     public Action? OnProcess { get; set; }
+    public bool Checkpoint { get; set; }
 
     public AppSettings Settings { get; set; } = new();
     public string TaxAgentName { get; set; } = "";
@@ -265,9 +299,9 @@ internal sealed class FakeBot : IHometaxBotService
     public void Pause() { }
     public void Resume() { }
     public void WriteSummary() { }
-    public bool HasResume() => false;
+    public bool HasResume() => Checkpoint;
     public DownloadSession LoadResume() => Session;
     public void ApplyResume(DownloadSession saved) { }
-    public void ClearResume() { }
+    public void ClearResume() => Checkpoint = false;
     public void Dispose() { }
 }

@@ -13,6 +13,7 @@ public class Form1 : Form
     private AppSettings _settings;
     private bool _isProcessing;
     private readonly int _trialLimit; // 0 = 라이선스 사용자(무제한)
+    private bool _sessionExpired; // 이번 실행이 세션 만료로 끝났는지 (이어하기용 재개 파일 유지)
 
     // 진행 중 화면 꺼짐/절전 방지용 Windows API
     [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
@@ -64,6 +65,7 @@ public class Form1 : Form
         _bot.Invoke_SessionExpired = msg =>
             Invoke(new Action(() =>
             {
+                _sessionExpired = true;
                 Log(msg);
                 MessageBox.Show(msg, "세션 만료", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }));
@@ -203,6 +205,7 @@ public class Form1 : Form
     private void StartDownloadTask()
     {
         _isProcessing = true;
+        _sessionExpired = false;
         SetButtonsEnabled(false);
         SetStopButton(paused: false, enabled: true);
         btnAbort.Enabled = true;
@@ -238,7 +241,9 @@ public class Form1 : Form
             {
                 SetThreadExecutionState(ES_CONTINUOUS); // 절전 방지 해제
                 _bot.WriteSummary();
-                _bot.ClearResume(); // 재개 파일 삭제
+                // 재개 파일 삭제 — 라이선스 사용자의 세션 만료는 재로그인 후 [이어하기]를 위해 유지
+                if (!_sessionExpired || _trialLimit > 0)
+                    _bot.ClearResume();
 
                 // 분석 리포트 저장
                 var logsDir    = System.IO.Path.Combine(_settings.DownloadFolder, "logs");
