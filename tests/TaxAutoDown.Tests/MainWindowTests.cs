@@ -193,10 +193,10 @@ public class MainWindowTests : IDisposable
                 bot.Session.DateTo = Dialogs.Find<TextBox>(form, "txtDateTo").Text;
                 if (expire) bot.Invoke_SessionExpired!("세션 만료 — 홈택스 세션이 만료됐습니다.");
             };
-            var click = () => Dialogs.Find<Button>(form, "btnDownloadDocs").PerformClick();
-            if (expire) Dialogs.Answer(click, Dialogs.Reply(DialogResult.OK));
-            else click();
-            Assert.True(Dialogs.PumpUntil(() => Dialogs.Find<Button>(form, "btnDownloadDocs").Enabled));
+            var download = Dialogs.Find<Button>(form, "btnDownloadDocs");
+            if (expire) Dialogs.Answer(download.PerformClick, Dialogs.Reply(DialogResult.OK));
+            else download.PerformClick();
+            Assert.True(Dialogs.PumpUntil(() => download.Enabled));
             return bot.Checkpoint;
         }
 
