@@ -44,7 +44,7 @@ namespace TaxAutoDown
                     string sysDownloads = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
 
-                    if (Directory.Exists(sysDownloads) && sysDownloads != _downloadDirectory)
+                    if (Directory.Exists(sysDownloads) && !IsSameFolder(sysDownloads, _downloadDirectory))
                     {
                         var sysDir = new DirectoryInfo(sysDownloads);
                         var sysCandidates = sysDir.GetFiles("*.pdf")  // CDP PDF 또는 Chrome 자동 저장 PDF
@@ -315,31 +315,28 @@ namespace TaxAutoDown
         {
             if (rows.Count == 0) return new List<(int, int, int, int)>();
 
-            // y 순으로 정렬 후 순차 병합
+            // y 순으로 정렬 후, 겹치는 기존 사각형에 병합 (같은 줄에 나란히 놓인 버튼은 각각 따로 묶임)
             var sorted = rows.OrderBy(r => r.y1).ThenBy(r => r.x1).ToList();
             var merged = new List<(int x1, int y1, int x2, int y2)>();
 
-            int mx1 = sorted[0].x1, my1 = sorted[0].y1;
-            int mx2 = sorted[0].x2, my2 = sorted[0].y2;
-
-            for (int i = 1; i < sorted.Count; i++)
+            for (int i = 0; i < sorted.Count; i++)
             {
                 var cur = sorted[i];
-                bool yAdjacent  = cur.y1 - my2 <= 4;                          // 4px 이내 인접
-                bool xOverlap   = Math.Max(0, Math.Min(cur.x2, mx2) - Math.Max(cur.x1, mx1)) > 0;
+                int k = merged.FindLastIndex(m =>
+                    cur.y1 - m.y2 <= 4                                             // 4px 이내 인접
+                    && Math.Max(0, Math.Min(cur.x2, m.x2) - Math.Max(cur.x1, m.x1)) > 0);
 
-                if (yAdjacent && xOverlap)
+                if (k >= 0)
                 {
-                    mx1 = Math.Min(mx1, cur.x1); my1 = Math.Min(my1, cur.y1);
-                    mx2 = Math.Max(mx2, cur.x2); my2 = Math.Max(my2, cur.y2);
+                    var m = merged[k];
+                    merged[k] = (Math.Min(m.x1, cur.x1), Math.Min(m.y1, cur.y1),
+                                 Math.Max(m.x2, cur.x2), Math.Max(m.y2, cur.y2));
                 }
                 else
                 {
-                    merged.Add((mx1, my1, mx2, my2));
-                    mx1 = cur.x1; my1 = cur.y1; mx2 = cur.x2; my2 = cur.y2;
+                    merged.Add(cur);
                 }
             }
-            merged.Add((mx1, my1, mx2, my2));
             return merged;
         }
 

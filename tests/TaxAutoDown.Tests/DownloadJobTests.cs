@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 
@@ -250,6 +251,26 @@ public class DownloadJobTests : IClassFixture<HometaxBrowser>
         job.AssertCustomerFiles("정하늘", "정하늘", Rcat[6]);
         Assert.Equal(Rcat, DownloadSession.LoadCheckpoint(job.LogsDir)!.CompletedReceiptNos.OrderBy(r => r, StringComparer.Ordinal));
         Assert.True(job.Logged("마지막 페이지"));
+    }
+
+    [Fact]
+    public void Rename_keeps_a_renamed_pdf_when_the_folder_is_the_system_downloads_written_with_a_trailing_separator()
+    {
+        var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        Directory.CreateDirectory(downloads);
+        using var bot = new HometaxBot(new AppSettings { DownloadFolder = downloads + Path.DirectorySeparatorChar });
+        var rename = typeof(HometaxBot).GetMethod("RenameLatestFile", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var name = "테스트" + Guid.NewGuid().ToString("N");
+        var renamed = Path.Combine(downloads, name + "님 양도소득세 신고서.pdf");
+        try
+        {
+            File.WriteAllText(Path.Combine(downloads, name + ".pdf"), "%PDF-");
+            rename.Invoke(bot, new object?[] { name + "님 양도소득세 신고서", null });
+            Assert.True(File.Exists(renamed));
+            rename.Invoke(bot, new object?[] { name + "님 양도소득세 계산명세서", null });   // its download never came
+            Assert.True(File.Exists(renamed));
+        }
+        finally { File.Delete(renamed); }
     }
 
     [Fact]

@@ -214,6 +214,23 @@ public class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void Resume_with_another_period_restores_it_and_queries_it_again_before_the_download()
+    {
+        _bot.Checkpoint = true;
+        _bot.Session.DateFrom = "20250501";
+        _bot.Session.DateTo = "20250531";
+        _bot.Session.CompletedReceiptNos.Add("123-2025-5-500000000101");
+        Get<TextBox>("txtDateFrom").Text = "20250601";
+        Get<TextBox>("txtDateTo").Text = "20250630";
+
+        Dialogs.Answer(() => Click("btnResume"), Dialogs.Reply(DialogResult.Yes), Dialogs.Reply(DialogResult.Yes));
+        Assert.True(Dialogs.PumpUntil(() => Get<Button>("btnDownloadDocs").Enabled && _bot.Calls.Contains("Process")));
+
+        Assert.Equal(("20250501", "20250531"), (Get<TextBox>("txtDateFrom").Text, Get<TextBox>("txtDateTo").Text));
+        Assert.Equal(new[] { "GoTo 20250501~20250531", "Process" }, _bot.Calls);
+    }
+
+    [Fact]
     public void Contact_copies_the_address_to_the_clipboard()
     {
         var link = Get<LinkLabel>("lnkContact");

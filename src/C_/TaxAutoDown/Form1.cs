@@ -352,9 +352,10 @@ public class Form1 : Form
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (r != DialogResult.Yes) return;
 
-            // 이전 세션 기간으로 입력창 복원 — 사용자가 직접 조회 이동하도록
+            // 이전 세션 기간으로 입력창 복원 후 그 기간으로 다시 조회 이동
             txtDateFrom.Text = session.DateFrom;
             txtDateTo.Text   = session.DateTo;
+            btnGoToPage_Click(sender, e);
         }
 
         var confirm = MessageBox.Show(

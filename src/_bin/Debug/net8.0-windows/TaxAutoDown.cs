@@ -489,6 +489,12 @@ namespace TaxAutoDown
         internal int SnapshotFileCount() => GetDownloadFileCount();
         internal DateTime SnapshotTime() => DateTime.Now;
 
+        /// <summary>두 경로가 같은 폴더인지 (끝의 구분자·대소문자 차이는 무시)</summary>
+        private static bool IsSameFolder(string a, string b) =>
+            string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                          Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                          StringComparison.OrdinalIgnoreCase);
+
         /// <summary>크롬이 설정 폴더가 아닌 시스템 Downloads로 저장했을 경우 설정 폴더로 이동합니다.</summary>
         private bool CheckSystemDownloadsForNewFile(int recentSeconds)
         {
@@ -496,7 +502,7 @@ namespace TaxAutoDown
             {
                 string systemDownloads = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                if (!Directory.Exists(systemDownloads) || systemDownloads == _downloadDirectory) return false;
+                if (!Directory.Exists(systemDownloads) || IsSameFolder(systemDownloads, _downloadDirectory)) return false;
 
                 var sysDirInfo = new DirectoryInfo(systemDownloads);
                 var recentPdf = sysDirInfo.GetFiles("*.pdf")
@@ -625,7 +631,7 @@ namespace TaxAutoDown
                     string systemDownloads = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                         "Downloads");
-                    if (Directory.Exists(systemDownloads) && systemDownloads != _downloadDirectory)
+                    if (Directory.Exists(systemDownloads) && !IsSameFolder(systemDownloads, _downloadDirectory))
                     {
                         targetFile = FindPdfFile(systemDownloads, originalBaseName, log);
                         if (targetFile != null)
