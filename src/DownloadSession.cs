@@ -69,9 +69,9 @@ public class DownloadSession
         try
         {
             var sb = new StringBuilder();
-            string ico = row.AllOk ? "완료" : "일부실패";
+            string status = row.AllOk ? "완료" : "일부실패";
 
-            sb.Append($"[{row.RowIndex:D3}] {row.Name,-10} [{ico}]");
+            sb.Append($"[{row.RowIndex:D3}] {row.Name,-10} [{status}]");
             sb.Append($"  신고서:{(row.Ok신고서 ? "✓" : "✗")}");
             sb.Append($" 접수증:{(row.Ok접수증 ? "✓" : "✗")}");
             sb.Append($" 납부서:{(row.Ok납부서 ? "✓" : "✗")}");

@@ -24,15 +24,15 @@ namespace TaxAutoDown
 
                 foreach (var iframe in iframes)
                 {
-                    var src = "no-id";
+                    var iframeId = "no-id";
                     try
                     {
-                        src = iframe.GetAttribute("id") ?? iframe.GetAttribute("name") ?? "no-id";
+                        iframeId = iframe.GetAttribute("id") ?? iframe.GetAttribute("name") ?? "no-id";
                         _driver.SwitchTo().Frame(iframe);
 
                         // tr[data-trindex] 기반으로 납부서 컬럼 탐색
                         var trs = _driver.FindElements(By.XPath("//tbody/tr[@data-trindex]"));
-                        log?.Invoke($"  [납부서-iframe] iframe[{src}] 내 tr 수: {trs.Count}");
+                        log?.Invoke($"  [납부서-iframe] iframe[{iframeId}] 내 tr 수: {trs.Count}");
 
                         foreach (var tr in trs)
                         {
@@ -46,7 +46,7 @@ namespace TaxAutoDown
                                            ?? td.FindElements(By.TagName("img")).FirstOrDefault();
                                     if (btn != null)
                                     {
-                                        log?.Invoke($"  [납부서-iframe]  iframe[{src}]에서 data-col_id='{col}' 발견");
+                                        log?.Invoke($"  [납부서-iframe]  iframe[{iframeId}]에서 data-col_id='{col}' 발견");
                                         // iframe 내부 요소 그대로 반환 (iframe 전환 상태 유지)
                                         return btn;
                                     }
@@ -59,7 +59,7 @@ namespace TaxAutoDown
                     }
                     catch
                     {
-                        log?.Invoke($"  [납부서-iframe] iframe[{src}] 탐색 중 오류 → DefaultContent 복귀");
+                        log?.Invoke($"  [납부서-iframe] iframe[{iframeId}] 탐색 중 오류 → DefaultContent 복귀");
                         try { _driver.SwitchTo().DefaultContent(); } catch { }
                     }
                 }
@@ -263,7 +263,7 @@ namespace TaxAutoDown
             return false;
         }
 
-        private bool IsInshaeAnnaePoupOpen()
+        private bool IsPrintGuidePopupOpen()
         {
             try
             {
@@ -322,8 +322,8 @@ namespace TaxAutoDown
             try
             {
                 log?.Invoke($" - [{finalFileName}] 납부서 ClipReport 로딩 대기 중...");
-                int winCount    = SnapshotFileCount();
-                var winStartTime = SnapshotTime();
+                int baseCount = SnapshotFileCount();
+                var baseTime = SnapshotTime();
 
                 bool ready = WaitForClipReportToolbar(finalFileName, log);
                 _driver!.SwitchTo().DefaultContent();
@@ -335,7 +335,7 @@ namespace TaxAutoDown
                     var saveBtn = FindClickableElement(
                         "//*[contains(@class,'report_menu_save_button') or contains(@class,'report_menu_save')]");
 
-                    if (IsInshaeAnnaePoupOpen())
+                    if (IsPrintGuidePopupOpen())
                     {
                         log?.Invoke($" - [{finalFileName}]  인쇄안내 팝업 감지 → HandlePrintGuidePopup");
                         HandlePrintGuidePopup(log);
@@ -398,7 +398,7 @@ namespace TaxAutoDown
                 }
 
                 // 파일 생성 대기 후 경로 직접 확인
-                WaitForFileDownload(15, winCount, winStartTime);
+                WaitForFileDownload(15, baseCount, baseTime);
                 RenameLatestFile(finalFileName, log);
 
                 // 파일 확인 후 없으면 Downloads 폴더 재검색으로 한 번 더 시도

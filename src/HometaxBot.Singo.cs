@@ -389,10 +389,10 @@ namespace TaxAutoDown
             try { _driver.SwitchTo().DefaultContent(); } catch { }
 
             if (log != null) log($" - [계산명세서]  2단계: 좌측 메뉴 '계산명세서' 클릭 시도");
-            bool calID = ClickCalculationSheet(log);
-            if (log != null) log($"   [계산명세서] 클릭 결과: {(calID ? " 성공" : "[실패] 실패")}");
+            bool sheetClicked = ClickCalculationSheet(log);
+            if (log != null) log($"   [계산명세서] 클릭 결과: {(sheetClicked ? " 성공" : "[실패] 실패")}");
 
-            if (!calID)
+            if (!sheetClicked)
             {
                 if (log != null) log($" - [계산명세서] 메뉴를 찾지 못해 건너뜁니다.");
                 return;
@@ -422,26 +422,26 @@ namespace TaxAutoDown
                 return false;
             }, 500, DelayTabSwitch, log, "계산명세서 렌더링");
 
-            int fileCountBefore2 = GetDownloadFileCount();
-            DateTime beforeTime2 = SnapshotTime();
+            int fileCountBefore = GetDownloadFileCount();
+            DateTime beforeTime = SnapshotTime();
 
             if (log != null) log($" - [계산명세서] 인쇄 중...");
             ClickPrintButton(log);
 
-            SmartWait(() => GetDownloadFileCount() > fileCountBefore2, DelayDownload, log, "계산명세서 다운로드");
-            WaitForFileDownload(10, fileCountBefore2, beforeTime2);
+            SmartWait(() => GetDownloadFileCount() > fileCountBefore, DelayDownload, log, "계산명세서 다운로드");
+            WaitForFileDownload(10, fileCountBefore, beforeTime);
 
-            int fileCountAfter2 = GetDownloadFileCount();
-            string customerFileName2 = GetCustomerFileName("계산명세서", name, index);
+            int fileCountAfter = GetDownloadFileCount();
+            string customerFileName = GetCustomerFileName("계산명세서", name, index);
 
-            if (RenameDownloadedPdf("주식등 양도소득금액 계산명세서", customerFileName2, log))
+            if (RenameDownloadedPdf("주식등 양도소득금액 계산명세서", customerFileName, log))
             {
-                if (log != null) log($" - [계산명세서]  저장 성공: {customerFileName2}.pdf");
+                if (log != null) log($" - [계산명세서]  저장 성공: {customerFileName}.pdf");
             }
-            else if (fileCountAfter2 > fileCountBefore2)
+            else if (fileCountAfter > fileCountBefore)
             {
-                RenameLatestFile(customerFileName2, log);
-                if (log != null) log($" - [계산명세서]  저장 성공 (폴백): {customerFileName2}.pdf");
+                RenameLatestFile(customerFileName, log);
+                if (log != null) log($" - [계산명세서]  저장 성공 (폴백): {customerFileName}.pdf");
             }
             else
             {

@@ -299,14 +299,14 @@ namespace TaxAutoDown
             Session.WriteSessionHeader(LogFolder, LastDateFrom, LastDateTo,
                 extractedTotal > 0 ? extractedTotal : totalRows);
 
-            bool isInterruptedByTrial = false;
+            bool isInterrupted = false;
             while (true)
             {
                 // ★ 1) 정지 명령 확인 — CancellationToken이 설정되면 즉시 중단
                 if (_cts != null && _cts.Token.IsCancellationRequested)
                 {
                     log?.Invoke("** 사용자 요청으로 작업을 중지합니다. **");
-                    isInterruptedByTrial = true;
+                    isInterrupted = true;
                     break;
                 }
 
@@ -314,7 +314,7 @@ namespace TaxAutoDown
                 if (!IsBrowserAlive)
                 {
                     log?.Invoke("[경고] 브라우저가 종료되었습니다. 작업을 중단합니다.");
-                    isInterruptedByTrial = true;
+                    isInterrupted = true;
                     break;
                 }
 
@@ -322,7 +322,7 @@ namespace TaxAutoDown
                 if (IsSessionExpired(log))
                 {
                     log?.Invoke("[경고] 홈택스 세션이 만료되었습니다. 다시 로그인 후 재시작하세요.");
-                    isInterruptedByTrial = true;
+                    isInterrupted = true;
                     break;
                 }
 
@@ -347,7 +347,7 @@ namespace TaxAutoDown
                     if (_cts != null && _cts.Token.IsCancellationRequested)
                     {
                         log?.Invoke("** 사용자 요청으로 작업을 중지합니다. **");
-                        isInterruptedByTrial = true;
+                        isInterrupted = true;
                         break;
                     }
 
@@ -358,7 +358,7 @@ namespace TaxAutoDown
                                      "재로그인 후 [이어하기] 버튼을 눌러주세요.";
                         log?.Invoke("[세션 만료] 감지. 작업을 중단합니다.");
                         Invoke_SessionExpired?.Invoke(msg);
-                        isInterruptedByTrial = true;
+                        isInterrupted = true;
                         break;
                     }
 
@@ -374,7 +374,7 @@ namespace TaxAutoDown
                         }))
                         {
                             // 세션 만료로 인해 대기 루프 탈출 → 안전 중단
-                            isInterruptedByTrial = true;
+                            isInterrupted = true;
                             break;
                         }
                         log?.Invoke("** 재개합니다. **");
@@ -481,19 +481,19 @@ namespace TaxAutoDown
 
                         // ★ 이어하기: 접수번호 사전 추출 — 이미 완료된 행은 건너뜀
                         // 접수번호는 td[@data-col_id="rcatNo"] 안의 <a> 태그 텍스트에서 읽는다.
-                        var skipChk = "";
+                        var receiptNo = "";
                         try
                         {
                             var rcatCellChk = row.FindElement(By.XPath(".//td[@data-col_id='rcatNo']"));
-                            skipChk = rcatCellChk.FindElement(By.TagName("a")).Text.Trim();
+                            receiptNo = rcatCellChk.FindElement(By.TagName("a")).Text.Trim();
                         }
                         catch (Exception skipEx)
                         {
                             log?.Invoke($"  [접수번호] 사전 추출 실패 (이어하기 미적용): {skipEx.Message}");
                         }
-                        if (Session.IsCompleted(skipChk))
+                        if (Session.IsCompleted(receiptNo))
                         {
-                            log?.Invoke($"  [이어하기] 접수번호 {skipChk} 이미 완료됨 — 건너뜁니다.");
+                            log?.Invoke($"  [이어하기] 접수번호 {receiptNo} 이미 완료됨 — 건너뜁니다.");
                             IncrementCustomerVisit(customerName, log); // 완료된 방문도 회차에 포함 (폴더 덮어쓰기 방지)
                             continue;
                         }
@@ -505,7 +505,7 @@ namespace TaxAutoDown
                         Invoke_Status?.Invoke($"[{processedCount}] {customerName} 처리 중...");
 
                         // ★ 건별 결과 기록 시작
-                        BeginRow(processedCount, pageCount, customerName, skipChk);
+                        BeginRow(processedCount, pageCount, customerName, receiptNo);
 
                         // ★ 고객별 폴더: 고객별 방문 회차 증가 후 다운로드 폴더 지정
                         int visitNo = IncrementCustomerVisit(customerName, log);
@@ -658,7 +658,7 @@ namespace TaxAutoDown
                         if (!IsBrowserAlive)
                         {
                             log?.Invoke("[경고] 브라우저가 응답하지 않아 작업을 중단합니다.");
-                            isInterruptedByTrial = true;
+                            isInterrupted = true;
                             break;
                         }
                         // ★ 치명적 오류 복구: 메인 창으로 복귀 (이후 행 처리 보장)
@@ -684,13 +684,13 @@ namespace TaxAutoDown
                     {
                         log?.Invoke($"[체험판] {TrialLimit}건 제한 도달 — 작업을 중단합니다.");
                         Invoke_TrialLimitReached?.Invoke();
-                        isInterruptedByTrial = true;
+                        isInterrupted = true;
                         break;
                     }
                     Invoke_Status?.Invoke($"[{processedCount}] {_currentRow?.Name} {((_currentRow?.AllOk ?? false) ? "완료" : "일부 미완료")}");
                 }
 
-                if (isInterruptedByTrial) break;
+                if (isInterrupted) break;
 
                 // ★ 총 건수에 도달하면 즉시 종료 (페이지네이션 무한 루프 방지)
                 if (extractedTotal > 0 && processedCount >= extractedTotal)

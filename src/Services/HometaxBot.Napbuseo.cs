@@ -192,9 +192,9 @@ namespace TaxAutoDown
                         int yDiff   = Math.Abs(a.y1 - b.y1);
                         int wA      = a.x2 - a.x1, wB = b.x2 - b.x1;
                         int wDiff   = Math.Abs(wA - wB);
-                        int xOverlap= Math.Max(0, Math.Max(b.x1 - a.x2, a.x1 - b.x2));
+                        int xGap    = Math.Max(0, Math.Max(b.x1 - a.x2, a.x1 - b.x2));
 
-                        if (yDiff <= 5 && wDiff <= 30 && xOverlap >= 5 && xOverlap <= 100)
+                        if (yDiff <= 5 && wDiff <= 30 && xGap >= 5 && xGap <= 100)
                         {
                             var left = a.x1 < b.x1 ? a : b;
                             int bx = (left.x1 + left.x2) / 2;
@@ -346,7 +346,7 @@ namespace TaxAutoDown
         ///         [다른이름으로 저장] → [취소] → ClipReport PDF 뷰어
         /// ★ ClipReport 팝업 창(XDocument)은 CDP로 닫지 않는다 (Chrome 크래시 유발)
         /// </summary>
-        private void ProcessNapbuseoStep(int idx, string name, int customerIdx, Action<string> log)
+        private void ProcessNapbuseoStep(int idx, string name, int visitNo, Action<string> log)
         {
             log?.Invoke($"  ┌── ProcessNapbuseoStep 시작: name={name}, idx={idx}");
 
@@ -471,13 +471,13 @@ namespace TaxAutoDown
                 string fileName;
                 if (printBtnCount > 1)
                 {
-                    fileName = customerIdx <= 1
+                    fileName = visitNo <= 1
                         ? Settings.GetFileName("납부서", name, printIdx + 1)
-                        : Settings.GetFileName("납부서", name, customerIdx * 10 + printIdx + 1);
+                        : Settings.GetFileName("납부서", name, visitNo * 10 + printIdx + 1);
                 }
                 else
                 {
-                    fileName = GetCustomerFileName("납부서", name, customerIdx);
+                    fileName = GetCustomerFileName("납부서", name, visitNo);
                 }
 
                 // ClipReport 처리 (다른이름으로 저장 → XDocument 창 유지)
