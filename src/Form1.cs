@@ -286,7 +286,7 @@ public class Form1 : Form
         btnStop.Text      = paused ? "재개" : "일시정지";
         btnStop.NormalColor = paused
             ? Form1Design.AccentOrange
-            : Color.FromArgb(25, 118, 210);
+            : Form1Design.PrimaryBlue;
         btnStop.Invalidate();
     }
 
@@ -537,8 +537,8 @@ public class Form1 : Form
         if (e.Index < 0) return;
         var text  = lstFailed.Items[e.Index]?.ToString() ?? "";
         var color = text.StartsWith("[버튼 안보임]")
-            ? Color.FromArgb(25, 118, 210)   // 파란색
-            : Color.FromArgb(198, 40, 40);   // 빨간색
+            ? Form1Design.PrimaryBlue
+            : Form1Design.ErrorRed;
         e.DrawBackground();
         using var sb = new SolidBrush(color);
         e.Graphics.DrawString(text, e.Font ?? lstFailed.Font, sb, e.Bounds);
