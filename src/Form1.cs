@@ -22,7 +22,7 @@ public class Form1 : Form
     private const uint ES_SYSTEM_REQUIRED  = 0x00000001;
     private const uint ES_DISPLAY_REQUIRED = 0x00000002;
 
-    public Form1(string customerName = "", int trialLimit = 0,
+    public Form1(string userName = "", int trialLimit = 0,
                  IHometaxBotService bot = null, ILogService logger = null)
     {
         InitializeComponent();
@@ -42,7 +42,7 @@ public class Form1 : Form
         WireUpBotCallbacks();
 
         _bot.TrialLimit = trialLimit;
-        SetTitle(customerName, trialLimit);
+        SetTitle(userName, trialLimit);
 
         txtDateFrom.Text = DateTime.Today.AddDays(-7).ToString("yyyyMMdd");
         txtDateTo.Text   = DateTime.Today.ToString("yyyyMMdd");
@@ -74,7 +74,7 @@ public class Form1 : Form
     }
 
     // ------------------------------------------------------------ Title
-    private void SetTitle(string customerName, int trialLimit)
+    private void SetTitle(string userName, int trialLimit)
     {
         Text = $"TaxAutoDown v{AppVersion.Version}";
         if (trialLimit > 0)
@@ -207,7 +207,7 @@ public class Form1 : Form
         _isProcessing = true;
         _sessionExpired = false;
         SetButtonsEnabled(false);
-        SetStopButton(paused: false, enabled: true);
+        SetPauseButton(paused: false, enabled: true);
         btnAbort.Enabled = true;
         ResetProgress();
         // 진행 중 PC 절전 모드/화면 꺼짐 방지
@@ -254,7 +254,7 @@ public class Form1 : Form
                 BeginInvoke(new Action(() =>
                 {
                     _isProcessing = false;
-                    SetStopButton(paused: false, enabled: false);
+                    SetPauseButton(paused: false, enabled: false);
                     btnAbort.Enabled = false;
                     SetButtonsEnabled(true);
                     ShowSessionResult();
@@ -263,31 +263,31 @@ public class Form1 : Form
         });
     }
 
-    private void btnStop_Click(object sender, EventArgs e)
+    private void btnPause_Click(object sender, EventArgs e)
     {
         if (!_isProcessing) return;
         if (_bot.IsPaused)
         {
             _bot.Resume();
-            SetStopButton(paused: false, enabled: true);
+            SetPauseButton(paused: false, enabled: true);
             Log("재개합니다.");
         }
         else
         {
             _bot.Pause();
-            SetStopButton(paused: true, enabled: true);
+            SetPauseButton(paused: true, enabled: true);
             Log("일시정지 — [재개] 버튼을 누르면 이어서 처리합니다.");
         }
     }
 
-    private void SetStopButton(bool paused, bool enabled)
+    private void SetPauseButton(bool paused, bool enabled)
     {
-        btnStop.Enabled   = enabled;
-        btnStop.Text      = paused ? "재개" : "일시정지";
-        btnStop.NormalColor = paused
+        btnPause.Enabled  = enabled;
+        btnPause.Text     = paused ? "재개" : "일시정지";
+        btnPause.NormalColor = paused
             ? Form1Design.AccentOrange
             : Form1Design.PrimaryBlue;
-        btnStop.Invalidate();
+        btnPause.Invalidate();
     }
 
     private void btnAbort_Click(object sender, EventArgs e)
@@ -637,7 +637,7 @@ public class Form1 : Form
     private Panel  pnlActions;
     private RoundedButton btnGoToPage;
     private RoundedButton btnDownloadDocs;
-    private RoundedButton btnStop;
+    private RoundedButton btnPause;
     private RoundedButton btnAbort;
     private RoundedButton btnOptions;
     private RoundedButton btnExit;
@@ -687,7 +687,7 @@ public class Form1 : Form
         pnlActions      = new Panel();
         btnGoToPage     = new RoundedButton();
         btnDownloadDocs = new RoundedButton();
-        btnStop         = new RoundedButton();
+        btnPause        = new RoundedButton();
         btnAbort  = new RoundedButton();
         btnOptions      = new RoundedButton();
         btnExit         = new RoundedButton();
@@ -846,7 +846,7 @@ public class Form1 : Form
         pnlActions.BackColor = Color.White;
         pnlActions.Controls.Add(btnGoToPage);
         pnlActions.Controls.Add(btnDownloadDocs);
-        pnlActions.Controls.Add(btnStop);
+        pnlActions.Controls.Add(btnPause);
         pnlActions.Controls.Add(btnAbort);
         pnlActions.Controls.Add(btnOptions);
         pnlActions.Controls.Add(btnExit);
@@ -894,23 +894,23 @@ public class Form1 : Form
         btnDownloadDocs.UseVisualStyleBackColor = false;
         btnDownloadDocs.Click += btnDownloadDocs_Click;
 
-        btnStop.BackColor        = Color.Transparent;
-        btnStop.ButtonFont       = new Font("맑은 고딕", 11F, FontStyle.Bold);
-        btnStop.CornerRadius     = 10;
-        btnStop.DisabledColor    = Color.FromArgb(100, 155, 210);
-        btnStop.Enabled          = false;
-        btnStop.FlatStyle        = FlatStyle.Flat;
-        btnStop.ForeColor        = Color.White;
-        btnStop.HoverColor       = Color.FromArgb(21, 101, 192);   // 호버: 진파랑
-        btnStop.Location         = new Point(240, 4);
-        btnStop.Name             = "btnStop";
-        btnStop.NormalColor      = Color.FromArgb(25, 118, 210);   // 파란색 유지 (일시정지/재개 토글)
-        btnStop.PressColor       = Color.FromArgb(13, 71, 161);    // 누름: 진파랑
-        btnStop.Size             = new Size(108, 44);
-        btnStop.TabIndex         = 2;
-        btnStop.Text             = "일시정지";
-        btnStop.UseVisualStyleBackColor = false;
-        btnStop.Click += btnStop_Click;
+        btnPause.BackColor       = Color.Transparent;
+        btnPause.ButtonFont      = new Font("맑은 고딕", 11F, FontStyle.Bold);
+        btnPause.CornerRadius    = 10;
+        btnPause.DisabledColor   = Color.FromArgb(100, 155, 210);
+        btnPause.Enabled         = false;
+        btnPause.FlatStyle       = FlatStyle.Flat;
+        btnPause.ForeColor       = Color.White;
+        btnPause.HoverColor      = Color.FromArgb(21, 101, 192);   // 호버: 진파랑
+        btnPause.Location        = new Point(240, 4);
+        btnPause.Name            = "btnPause";
+        btnPause.NormalColor     = Color.FromArgb(25, 118, 210);   // 파란색 유지 (일시정지/재개 토글)
+        btnPause.PressColor      = Color.FromArgb(13, 71, 161);    // 누름: 진파랑
+        btnPause.Size            = new Size(108, 44);
+        btnPause.TabIndex        = 2;
+        btnPause.Text            = "일시정지";
+        btnPause.UseVisualStyleBackColor = false;
+        btnPause.Click += btnPause_Click;
 
         btnAbort.BackColor        = Color.Transparent;
         btnAbort.ButtonFont       = new Font("맑은 고딕", 11F, FontStyle.Bold);
