@@ -119,7 +119,7 @@ namespace TaxAutoDown
                 Thread.Sleep(DelayShort);
                 if (log != null) log("   [개인정보]  확인 클릭 직전 라디오 상태: " + IsPrivacyPublicSelectedRaw());
 
-                // GATE 4: 확인/적용 버튼 클릭
+                // 확인/적용 버튼 클릭
                 if (log != null) log("   [개인정보] 확인 버튼 클릭 중...");
                 var confirmResult = js.ExecuteScript(@"
                     var btns = document.querySelectorAll('button, a, input[type=""button""]');
@@ -138,7 +138,7 @@ namespace TaxAutoDown
                 int winCountBeforeConfirm = _driver.WindowHandles.Count;
                 SmartWait(() => _driver.WindowHandles.Count != winCountBeforeConfirm, DelayPopupOpen, log, "개인정보 확인 후 창 변화");
 
-                // GATE 5: 새 창 확인
+                // 새 창 확인
                 int popupCount = 0;
                 try
                 {
