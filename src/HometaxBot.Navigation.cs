@@ -83,7 +83,7 @@ public partial class HometaxBot : IHometaxBotService, IDisposable
                 return true;
             }
 
-            string bodyText = ((IJavaScriptExecutor)_driver)!.ExecuteScript(
+            string bodyText = ((IJavaScriptExecutor)_driver).ExecuteScript(
                 "return document.body ? document.body.innerText : '';")?.ToString() ?? "";
 
             if (bodyText.Contains("로그인이 필요합니다") ||
@@ -452,7 +452,7 @@ public partial class HometaxBot : IHometaxBotService, IDisposable
     {
         try
         {
-            return ((ISearchContext)_driver!).FindElements(By.XPath(xpath))
+            return _driver!.FindElements(By.XPath(xpath))
                 .FirstOrDefault(e => { try { return e.Displayed && e.Enabled; } catch { return false; } });
         }
         catch { return null; }

@@ -587,9 +587,7 @@ namespace TaxAutoDown
 
             // ── 3단계: 인쇄방식 팝업 대기 ──
             if (log != null) log($"   [인쇄] 3단계: 인쇄방식 팝업 대기 (최대 {DelayPrintPopup}ms)...");
-            bool printPopupHandled = false;
-
-            printPopupHandled = SmartWait(() =>
+            bool printPopupHandled = SmartWait(() =>
             {
                 if (TryClickPopupButtonSilent("인쇄")) return true;
                 // 팝업이 새 창/iframe으로 왔을 가능성 → reportFrame 재진입 후 시도
@@ -624,8 +622,7 @@ namespace TaxAutoDown
                 if (log != null) log($"   [인쇄팝업] DOM 실패 → 이미지 좌표 CDP 시도");
                 try { _driver.SwitchTo().DefaultContent(); } catch { }
                 Thread.Sleep(DelayShort);
-                var ss = ((ITakesScreenshot)_driver).GetScreenshot();
-                var screenshotPng = ss.AsByteArray;
+                var screenshotPng = ((ITakesScreenshot)_driver).GetScreenshot().AsByteArray;
                 try
                 {
                     string dbgDir = Path.Combine(_downloadDirectory, "debug");

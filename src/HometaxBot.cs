@@ -478,7 +478,7 @@ namespace TaxAutoDown
             for (int i = 0; i < maxWaitSeconds * 2; i++)
             {
                 Thread.Sleep(500);
-                int incomplete = dirInfo.GetFiles("*.crdownload").Concat(dirInfo.GetFiles("*.tmp")).ToList().Count;
+                int incomplete = dirInfo.GetFiles("*.crdownload").Concat(dirInfo.GetFiles("*.tmp")).Count();
                 if (incomplete > 0) continue;
                 if (GetDownloadFileCount() > fileCountBefore) break;
                 if (dirInfo.GetFiles().Where(f => !f.Name.EndsWith(".crdownload") && !f.Name.EndsWith(".tmp")).Any(f => f.LastWriteTime > checkTime)) break;
@@ -576,8 +576,7 @@ namespace TaxAutoDown
                     {
                         log?.Invoke($"  [중복고객] [오류] 폴더 rename 실패 — 이전 폴더({folderName})에 파일이 열려있을 수 있습니다: {ex.Message}");
                         // rename 실패 시 기본 폴더를 그대로 사용
-                        newPath = baseFolder;
-                        newPath = SafeCreateDirectory(newPath, log);
+                        newPath = SafeCreateDirectory(baseFolder, log);
                         _runtimeDownloadDir = newPath;
                         return;
                     }
