@@ -485,6 +485,9 @@ public partial class HometaxBot : IHometaxBotService, IDisposable
             }
             catch { }
 
+            // ★ 클릭 직전 첫 행 텍스트 기록 (이동 확인용)
+            string firstRowBefore = GetFirstRowText();
+
             var clicked = ((IJavaScriptExecutor)_driver!).ExecuteScript(@"
                     // 1순위: 페이지네이션 영역 내 '다음' 링크 (정확 일치)
                     var navArea = document.querySelector('.w2pagenavigation, [class*=""paging""], [class*=""page_nav""]');
@@ -523,9 +526,6 @@ public partial class HometaxBot : IHometaxBotService, IDisposable
 
             if (clicked.StartsWith("clicked"))
             {
-                // ★ 클릭 직후 첫 행 텍스트 기록 (이동 확인용)
-                string firstRowBefore = GetFirstRowText();
-
                 if (log != null)
                     log($"[페이지이동] [OK] {clicked}");
 

@@ -121,6 +121,7 @@ namespace TaxAutoDown
 
                 // 확인/적용 버튼 클릭
                 if (log != null) log("   [개인정보] 확인 버튼 클릭 중...");
+                int winCountBeforeConfirm = _driver.WindowHandles.Count;
                 var confirmResult = js.ExecuteScript(@"
                     var btns = document.querySelectorAll('button, a, input[type=""button""]');
                     var targets = ['확인', '적용', '신고서보기', '신고서 보기'];
@@ -135,7 +136,6 @@ namespace TaxAutoDown
                 if (log != null) log($"   [개인정보] 확인 버튼 결과: {confirmResult}");
 
                 // ★ SmartWait: 자연스러운 창 오픈 대기
-                int winCountBeforeConfirm = _driver.WindowHandles.Count;
                 SmartWait(() => _driver.WindowHandles.Count != winCountBeforeConfirm, DelayPopupOpen, log, "개인정보 확인 후 창 변화");
 
                 // 새 창 확인
@@ -357,6 +357,7 @@ namespace TaxAutoDown
         // ★ ClipReport 뷰어 저장/인쇄 처리 (DefaultContent 저장 버튼 우선 + kiosk 불필요)
         private void ProcessClipReportPopup(IWebElement btnToClick, string finalFileName, Action<string> log)
         {
+            int winsBefore = _driver.WindowHandles.Count;
             try
             {
                 var js = (IJavaScriptExecutor)_driver;
@@ -364,7 +365,6 @@ namespace TaxAutoDown
             }
             catch { btnToClick.Click(); }
 
-            int winsBefore = _driver.WindowHandles.Count;
             SmartWait(() => _driver.WindowHandles.Count > winsBefore, DelayPrintPopup + 2000, null, "");
             SwitchToPopup(null);
 

@@ -552,7 +552,7 @@ namespace TaxAutoDown
             string folderName = SanitizeFolderName(customerName);
             string baseFolder = Path.Combine(Settings.DownloadFolder, folderName);
 
-            string newPath;
+            string? newPath = null;
             if (visitCount <= 1)
             {
                 // 첫 번째 건 — 기본 폴더
@@ -576,16 +576,14 @@ namespace TaxAutoDown
                     {
                         log?.Invoke($"  [중복고객] [오류] 폴더 rename 실패 — 이전 폴더({folderName})에 파일이 열려있을 수 있습니다: {ex.Message}");
                         // rename 실패 시 기본 폴더를 그대로 사용
-                        newPath = SafeCreateDirectory(baseFolder, log);
-                        _runtimeDownloadDir = newPath;
-                        return;
+                        newPath = baseFolder;
                     }
                 }
 
-                // ② 모든 케이스: _visitCount 폴더 사용
+                // ② rename 실패가 아니면: _visitCount 폴더 사용
                 //    visitCount==2 → _2  (기본 폴더가 _1로 순수 유지됨)
                 //    visitCount==3 → _3, visitCount==4 → _4...
-                newPath = Path.Combine(Settings.DownloadFolder, folderName + $"_{visitCount}");
+                newPath ??= Path.Combine(Settings.DownloadFolder, folderName + $"_{visitCount}");
             }
             newPath = SafeCreateDirectory(newPath, log);
 

@@ -713,7 +713,7 @@ namespace TaxAutoDown
             // ★ 진행 완료 또는 정지: onProgress 호출
             onProgress?.Invoke(processedCount, 0);
 
-            if (_cts != null && _cts.Token.IsCancellationRequested)
+            if (isInterrupted || (_cts != null && _cts.Token.IsCancellationRequested))
             {
                 log?.Invoke($"총 {processedCount} 건 중 중지됨. 다시 시작하려면 '양도소득세 문서 일괄 다운로드' 버튼을 클릭하세요.");
                 Invoke_Status?.Invoke($"중지됨 - {processedCount}건 처리 후 중단");

@@ -391,7 +391,7 @@ namespace TaxAutoDown
                 try {
                     if (_driver.WindowHandles.Count > winsBefore) return true;
                     var txt = ((IJavaScriptExecutor)_driver).ExecuteScript("return document.body ? document.body.innerText : '';")?.ToString() ?? "";
-                    return txt.Contains("납부서 목록") || txt.Contains("납부서");
+                    return txt.Contains("납부서 목록");
                 } catch { return false; }
             }, DelayPopupRender + 2000, log, "납부서 보기 클릭 후 반응");
 

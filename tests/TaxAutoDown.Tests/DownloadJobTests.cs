@@ -195,6 +195,7 @@ public class DownloadJobTests : IClassFixture<HometaxBrowser>
         Assert.Equal(1, job.TrialCalls);
         Assert.Equal(5, job.Session.Results.Count);
         Assert.True(job.Logged("[체험판] 5건 제한 도달"));
+        Assert.True(job.Logged("총 5 건 중 중지됨"));
         Assert.DoesNotContain("최지우", job.CustomerFolders());
         Assert.Null(job.Expired);
     }
