@@ -239,7 +239,6 @@ public class Form1 : Form
             }
             finally
             {
-                SetThreadExecutionState(ES_CONTINUOUS); // 절전 방지 해제
                 _bot.WriteSummary();
                 // 재개 파일 삭제 — 라이선스 사용자의 세션 만료는 재로그인 후 [이어하기]를 위해 유지
                 if (!_sessionExpired || _trialLimit > 0)
@@ -251,9 +250,10 @@ public class Form1 : Form
                 if (reportPath != null)
                     BeginInvoke(new Action(() => Log($"[보고서] 분석 리포트 저장: {reportPath}")));
 
+                _isProcessing = false;
                 BeginInvoke(new Action(() =>
                 {
-                    _isProcessing = false;
+                    SetThreadExecutionState(ES_CONTINUOUS); // 절전 방지 해제 (설정한 UI 스레드에서)
                     SetPauseButton(paused: false, enabled: false);
                     btnAbort.Enabled = false;
                     SetButtonsEnabled(true);
@@ -598,7 +598,7 @@ public class Form1 : Form
     {
         if (_isProcessing)
         {
-            var r = MessageBox.Show(
+            var r = e.CloseReason == CloseReason.ApplicationExitCall ? DialogResult.Yes : MessageBox.Show( // [종료]에서 이미 확인함
                 "다운로드 진행 중입니다. 종료하시겠습니까?",
                 "종료 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (r == DialogResult.No) { e.Cancel = true; return; }

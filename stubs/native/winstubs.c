@@ -1,7 +1,7 @@
 /* Stands in for two Windows calls under Mono (mapped by <dllmap>, written by stubs/prepare):
  *   winspool.drv!SetDefaultPrinter  - makes a printer of the list $TAXAUTODOWN_PRINTERS the default
  *                                     (its line gets the leading '*'); false when it is not in the list.
- *   kernel32.dll!SetThreadExecutionState - keeps the state, returns the previous one. */
+ *   kernel32.dll!SetThreadExecutionState - keeps the calling thread's state, returns its previous one. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -32,7 +32,7 @@ int SetDefaultPrinter(const char *name)
     return 1;
 }
 
-static uint32_t state = 0x80000000u; /* ES_CONTINUOUS */
+static _Thread_local uint32_t state = 0x80000000u; /* ES_CONTINUOUS, per thread as on Windows */
 
 uint32_t SetThreadExecutionState(uint32_t flags)
 {

@@ -9,7 +9,7 @@ internal static class Dialogs
     public static string TextOf(Form f) =>
         f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string ?? f.Text;
 
-    /// <summary>Runs action; each modal dialog it opens goes to the next handler, which closes it.</summary>
+    /// <summary>Runs action; each modal dialog it opens goes to the next handler, which closes it; one more fails.</summary>
     public static void Answer(Action action, params Action<Form>[] handlers)
     {
         var handled = new HashSet<Form>();
@@ -19,7 +19,7 @@ internal static class Dialogs
         {
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && handled.Add(f)).ToList())
                 if (next < handlers.Length) handlers[next++](f);
-                else f.DialogResult = DialogResult.Cancel;
+                else { next++; f.DialogResult = DialogResult.Cancel; }
         };
         timer.Start();
         action();

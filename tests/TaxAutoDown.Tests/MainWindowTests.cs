@@ -107,6 +107,8 @@ public class MainWindowTests : IDisposable
         Assert.Equal("총 2건 중  완료 1건  /  실패 1건", Get<Label>("lblFailTitle").Text);
         Assert.Equal("[실패]  김철수  ->  미완료: 접수증", Get<ListBox>("lstFailed").Items.Cast<string>().Single());
         Assert.Single(Directory.GetFiles(LogsDir, "report_*.txt"));
+        var setState = typeof(Form1).GetMethod("SetThreadExecutionState", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(0x80000000u, setState.Invoke(null, new object[] { 0x80000000u }));   // the UI thread's 절전 방지 is released
 
         string[] rows = null!;
         Dialogs.Answer(() => Click("btnShowDetail"), f =>
@@ -178,6 +180,15 @@ public class MainWindowTests : IDisposable
 
         _bot.Release.Set();
         Assert.True(Dialogs.PumpUntil(() => Get<Button>("btnDownloadDocs").Enabled));
+
+        _bot.Release.Reset();
+        Click("btnDownloadDocs");
+        Assert.True(Dialogs.PumpUntil(() => _bot.Calls.Count(c => c == "Process") == 2));
+        var closing = System.Diagnostics.Stopwatch.StartNew();
+        Dialogs.Answer(() => Click("btnExit"), Dialogs.Reply(DialogResult.Yes));   // asked once, closed as soon as the run has stopped
+        Assert.InRange(closing.ElapsedMilliseconds, 0, 1500);
+        Assert.True(_form.IsDisposed);
+        Dialogs.PumpUntil(() => false, 300);   // takes the quit message that Application.Exit posts
     }
 
     [Fact]
