@@ -190,11 +190,12 @@ namespace TaxAutoDown
         public static string? CreateMaskedZip(string logsFolder, IEnumerable<string>? customerNames = null)
         {
             var nameList = customerNames?.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
+            string? zipPath = null;
 
             try
             {
                 var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                var zipPath = Path.Combine(Path.GetTempPath(), "error_logs_" + timestamp + ".zip");
+                zipPath = Path.Combine(Path.GetTempPath(), "error_logs_" + timestamp + ".zip");
 
                 using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
 
@@ -228,6 +229,8 @@ namespace TaxAutoDown
             }
             catch
             {
+                // 만들다 만 ZIP은 임시 폴더에 남기지 않음
+                try { File.Delete(zipPath); } catch { }
                 return null;
             }
         }

@@ -37,5 +37,10 @@ public class LogSendTests : IDisposable
         Assert.DoesNotContain(entries.Values, t => t.Contains("홍길동") || t.Contains("김영희") || t.Contains("남궁민수"));
 
         Assert.False(await ErrorLogger.SendLogsToTelegramAsync(_logs, AppVersion.Version));
+
+        var zips = Directory.GetFiles(Path.GetTempPath(), "error_logs_*.zip");
+        using (new FileStream(ErrorLogger.GetLogPath(), FileMode.Open, FileAccess.Read, FileShare.None))   // error_log.txt in use
+            Assert.False(await ErrorLogger.SendLogsToTelegramAsync(_logs, AppVersion.Version));
+        Assert.Equal(zips, Directory.GetFiles(Path.GetTempPath(), "error_logs_*.zip"));
     }
 }
